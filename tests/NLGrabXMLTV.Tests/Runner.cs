@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using Elroren.Xmltv;
 
 namespace NLGrabXMLTV.Tests
 {
@@ -14,6 +13,9 @@ namespace NLGrabXMLTV.Tests
         // The tests run from tests/NLGrabXMLTV.Tests/bin/Debug/net48/.
         public static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
 
+        // The program as the README starts it, from its own build output.
+        public static readonly string Program = Path.Combine(Repo, "src", "NLGrabXMLTV", "bin", "Debug", "net48", "NLGrabXMLTV.exe");
+
         public static string NewFolder()
         {
             string Folder = Path.Combine(Path.GetTempPath(), "nlgrab-" + Guid.NewGuid().ToString("N"));
@@ -23,7 +25,7 @@ namespace NLGrabXMLTV.Tests
 
         public static string Run(string Folder, string Proxy, string Registry, params string[] Args)
         {
-            ProcessStartInfo Info = new ProcessStartInfo("mono", "\"" + typeof(Xmltv).Assembly.Location + "\" " + string.Join(" ", Args));
+            ProcessStartInfo Info = new ProcessStartInfo("mono", "\"" + Program + "\" " + string.Join(" ", Args));
             Info.WorkingDirectory = Folder;
             Info.UseShellExecute = false;
             Info.RedirectStandardInput = true;
@@ -33,11 +35,11 @@ namespace NLGrabXMLTV.Tests
             Info.EnvironmentVariables.Remove("http_proxy");
             if (Proxy != null)
                 Info.EnvironmentVariables["http_proxy"] = Proxy;
-            using (Process Program = Process.Start(Info))
+            using (Process Started = Process.Start(Info))
             {
-                Program.StandardInput.Close();
-                string Output = Program.StandardOutput.ReadToEnd();
-                Program.WaitForExit();
+                Started.StandardInput.Close();
+                string Output = Started.StandardOutput.ReadToEnd();
+                Started.WaitForExit();
                 return Output;
             }
         }
@@ -62,6 +64,45 @@ namespace NLGrabXMLTV.Tests
         {
             string Path = global::System.IO.Path.Combine(Folder, "Logs", Name);
             return File.Exists(Path) ? File.ReadAllText(Path) : "";
+        }
+    }
+
+    /// <summary>
+    /// The listings stand-in from stubs/tvguide on a free port, serving a folder of day files.
+    /// </summary>
+    internal sealed class Listings : IDisposable
+    {
+        public readonly string Folder = Runner.NewFolder();
+        public readonly string Proxy;
+        private readonly Process Server;
+
+        public Listings()
+        {
+            ProcessStartInfo Info = new ProcessStartInfo("python3", "\"" + Path.Combine(Runner.Repo, "stubs", "tvguide", "server.py") + "\" \"" + Folder + "\"");
+            Info.UseShellExecute = false;
+            Info.RedirectStandardOutput = true;
+            Server = Process.Start(Info);
+            Proxy = "http://127.0.0.1:" + Server.StandardOutput.ReadLine() + "/";
+        }
+
+        public static string Date(int DaysFromToday)
+        {
+            return DateTime.Now.AddDays(DaysFromToday).ToString("yyyyMMdd");
+        }
+
+        /// <summary>
+        /// Writes tv-YYYYMMDD.xml for today plus DaysFromToday; {d} in the body stands for that date.
+        /// </summary>
+        public void WriteDay(int DaysFromToday, string Body)
+        {
+            string Day = Date(DaysFromToday);
+            File.WriteAllText(Path.Combine(Folder, "tv-" + Day + ".xml"),
+                "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<!DOCTYPE tv SYSTEM \"xmltv.dtd\">\n<tv>\n" + Body.Replace("{d}", Day) + "\n</tv>\n");
+        }
+
+        public void Dispose()
+        {
+            Server.Kill();
         }
     }
 }
