@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts the built NLGrabXMLTV in the current folder (the one that holds Config.xml) against the
-# stand-in in stubs/ for the listings website, serving LISTINGS_DIR.
+# stand-ins in stubs/: the listings website, serving LISTINGS_DIR, and the recorder, registered in a
+# Mono registry folder that lives as long as the run.
 # Usage: bash run.sh LISTINGS_DIR [-sample]
 set -u
 repo=$(cd "$(dirname "$0")" && pwd)
@@ -9,8 +10,11 @@ shift
 exec 3< <(python3 -u "$repo/stubs/tvguide/server.py" "$listings")
 server=$!
 read -r port <&3
-MONO_IOMAP=all http_proxy="http://127.0.0.1:$port/" \
+registry=$(mktemp -d)
+bash "$repo/stubs/gbpvr/register.sh" "$registry"
+MONO_IOMAP=all MONO_REGISTRY_PATH="$registry" http_proxy="http://127.0.0.1:$port/" \
   mono "$repo/src/NLGrabXMLTV/bin/Debug/net48/NLGrabXMLTV.exe" "$@"
 status=$?
 kill "$server"
+rm -rf "$registry"
 exit $status
