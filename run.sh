@@ -12,8 +12,9 @@ server=$!
 read -r port <&3
 registry=$(mktemp -d)
 bash "$repo/stubs/gbpvr/register.sh" "$registry"
+# Standard input is closed, so a refused start prints its message and ends without waiting for a key.
 MONO_IOMAP=all MONO_REGISTRY_PATH="$registry" http_proxy="http://127.0.0.1:$port/" \
-  mono "$repo/src/NLGrabXMLTV/bin/Debug/net48/NLGrabXMLTV.exe" "$@"
+  mono "$repo/src/NLGrabXMLTV/bin/Debug/net48/NLGrabXMLTV.exe" "$@" </dev/null
 status=$?
 kill "$server"
 rm -rf "$registry"
