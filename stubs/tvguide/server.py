@@ -4,7 +4,8 @@
 # It binds to 127.0.0.1 and is reached as an HTTP proxy (http_proxy=http://127.0.0.1:PORT/), so the
 # request line carries the full address and only the file name of its path is used:
 #   /xmltv.dtd               -> LISTINGS_DIR/xmltv.dtd, else the placeholder beside this file
-#   /tv-YYYYMMDD.xmltv.gz    -> LISTINGS_DIR/tv-YYYYMMDD.xml, gzipped on each request
+#   /tv-YYYYMMDD.xmltv.gz    -> LISTINGS_DIR/tv-YYYYMMDD.xmltv.gz as it is, else
+#                               LISTINGS_DIR/tv-YYYYMMDD.xml, gzipped on each request
 # Anything else, or a day file that is not there, answers 404.
 import gzip
 import http.server
@@ -26,8 +27,12 @@ class Handler(http.server.BaseHTTPRequestHandler):
             with open(path if os.path.isfile(path) else os.path.join(HERE, name), "rb") as f:
                 body = f.read()
         elif re.fullmatch(r"tv-\d{8}\.xmltv\.gz", name):
+            ready = os.path.join(LISTINGS, name)
             path = os.path.join(LISTINGS, name[:-len(".xmltv.gz")] + ".xml")
-            if os.path.isfile(path):
+            if os.path.isfile(ready):
+                with open(ready, "rb") as f:
+                    body = f.read()
+            elif os.path.isfile(path):
                 with open(path, "rb") as f:
                     body = gzip.compress(f.read())
         if body is None:
