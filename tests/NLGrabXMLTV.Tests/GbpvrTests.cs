@@ -48,7 +48,11 @@ namespace NLGrabXMLTV.Tests
             {
                 string Registry = Runner.NewFolder();
                 string Install = RegisterStandIn(Registry);
-                Assert.DoesNotContain("GBPVR", Run(Site, Registry));
+                // Tomorrow is served but does not unpack: logged and left out, in both runs.
+                File.WriteAllText(Path.Combine(Site.Folder, "tv-" + Listings.Date(1) + ".xmltv.gz"), "geen gzip");
+                string Log = Run(Site, Registry);
+                Assert.DoesNotContain("GBPVR", Log);
+                Assert.Contains("ERROR Fout bij uitpakken van tv-" + Listings.Date(1) + ".xmltv.gz", Log);
                 Assert.False(File.Exists(Path.Combine(Install, "pvrx2.log")));
 
                 Site.WriteDay(0, "<channel id=\"ned1\"><display-name>NPO 1</display-name></channel>");

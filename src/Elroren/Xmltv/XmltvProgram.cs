@@ -557,22 +557,35 @@ namespace Elroren.Xmltv
 
                     LogFile.InfoMessage("Uitpakken " + FileName);
 
-                    while (true)
+                    // A file that cannot be unpacked is logged and skipped like a failed download;
+                    // both streams are closed either way.
+                    try
                     {
-                        // Size is reused as the count for the next read, so a short read shrinks
-                        // every following read to that size; a read of 0 ends the loop.
-                        Size = UnzipFileStream.Read(Bytes, 0, Size);
-                        if (Size > 0)
+                        while (true)
                         {
-                            ExtractFileStream.Write(Bytes, 0, Size);
-                        }
-                        else
-                        {
-                            break;
+                            // Size is reused as the count for the next read, so a short read
+                            // shrinks every following read to that size; a read of 0 ends the loop.
+                            Size = UnzipFileStream.Read(Bytes, 0, Size);
+                            if (Size > 0)
+                            {
+                                ExtractFileStream.Write(Bytes, 0, Size);
+                            }
+                            else
+                            {
+                                break;
+                            }
                         }
                     }
-                    UnzipFileStream.Close();
-                    ExtractFileStream.Close();
+                    catch (Exception UnzipError1)
+                    {
+                        LogFile.ErrorMessage("Fout bij uitpakken van " + FileName + " ->" + UnzipError1.Message.ToString(), true);
+                        continue;
+                    }
+                    finally
+                    {
+                        UnzipFileStream.Close();
+                        ExtractFileStream.Close();
+                    }
                     LogFile.InfoMessage(FileName + " is uitgepakt naar " + UnzippedFile);
 
                     // Only days that downloaded and unpacked are added, in date order.
