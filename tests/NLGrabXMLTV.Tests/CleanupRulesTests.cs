@@ -95,5 +95,16 @@ namespace NLGrabXMLTV.Tests
             Assert.False(Film.Delete);
             Assert.True(((TvProgram)Ned1.TvPrograms[1]).Delete);
         }
+
+        [Fact]
+        public void LoadChannelsFromConfig_lets_go_of_the_config_file()
+        {
+            string Folder = Runner.NewFolder();
+            Runner.WriteConfig(Folder, "false", "ned1|NPO 1|1");
+            string Config = Path.Combine(Folder, "Config.xml");
+            Assert.Single(Xmltv.LoadChannelsFromConfig(Config));
+            // Writing fails with a sharing violation while a reader still holds the file.
+            File.WriteAllText(Config, "");
+        }
     }
 }

@@ -334,6 +334,7 @@ namespace Elroren.Xmltv
                     }
                 }
             }
+            XmlDocument.Close();
             return Channels;
         }
 
