@@ -195,6 +195,7 @@ namespace NLGrabXMLTV
                     XmlTextReader Document = new XmlTextReader(XmlSource);
                     Document.XmlResolver = null;
                     ReadFromFile = Xmltv.GetChannelsFromFile(Document);
+                    Document.Close();
                     Xmltv.CreateSampleConfigFile(SampleOutputFile, ReadFromFile, LogFile);
                 }
             }
