@@ -904,12 +904,12 @@ namespace Elroren.Xmltv
             Microsoft.Win32.RegistryKey RegGBPVR = RegistryCurrentKey.OpenSubKey(RegistryKey);
             string RegistryValue = "GBPVR InstallDir";
             
-            string GpbvrInstallDirectory = null;
+            string GbpvrInstallDirectory = null;
             if (RegGBPVR != null)
-                GpbvrInstallDirectory = (string)RegGBPVR.GetValue(RegistryValue.ToUpper());
+                GbpvrInstallDirectory = (string)RegGBPVR.GetValue(RegistryValue.ToUpper());
 
             // GBPVR niet gevonden
-            if (GpbvrInstallDirectory == null)
+            if (GbpvrInstallDirectory == null)
             {
                 LogFile.InfoMessage("GBPVR werd niet gevonden op deze PC.");
                 return;
@@ -917,18 +917,18 @@ namespace Elroren.Xmltv
                     
             // The executable name is appended directly, so this only works when the stored install
             // directory ends with a backslash.
-            ProcessStartInfo EmptyEpg = new ProcessStartInfo(GpbvrInstallDirectory + "pvrx2.exe", "-emptyepgonly");
+            ProcessStartInfo EmptyEpg = new ProcessStartInfo(GbpvrInstallDirectory + "pvrx2.exe", "-emptyepgonly");
             EmptyEpg.WindowStyle = ProcessWindowStyle.Minimized;
-            EmptyEpg.WorkingDirectory = GpbvrInstallDirectory;
+            EmptyEpg.WorkingDirectory = GbpvrInstallDirectory;
 
             LogFile.InfoMessage("Verwijderen EPG GBPVR ...", true);
             Process CommandEmptyEpg = Process.Start(EmptyEpg);
             CommandEmptyEpg.WaitForExit();
             LogFile.InfoMessage("Verwijderen EPG GBPVR gereed", true);
 
-            ProcessStartInfo UpdateEpg = new ProcessStartInfo(GpbvrInstallDirectory + "pvrx2.exe", "-updateepgonly");
+            ProcessStartInfo UpdateEpg = new ProcessStartInfo(GbpvrInstallDirectory + "pvrx2.exe", "-updateepgonly");
             UpdateEpg.WindowStyle = ProcessWindowStyle.Minimized;
-            UpdateEpg.WorkingDirectory = GpbvrInstallDirectory;
+            UpdateEpg.WorkingDirectory = GbpvrInstallDirectory;
 
             LogFile.InfoMessage("Uitvoeren EPG-update voor GBPVR ...", true);
             Process CommandUpdateEpg = Process.Start(UpdateEpg);
