@@ -218,8 +218,7 @@ namespace Elroren.Xmltv
         /// </summary>
         int IComparer.Compare(object x, object y)
         {
-            int i = global::System.DateTime.Compare((x as TvProgram).StartTime, (y as TvProgram).StartTime);
-            return i; 
+            return DateTime.Compare((x as TvProgram).StartTime, (y as TvProgram).StartTime);
         }
     }
 
@@ -232,8 +231,7 @@ namespace Elroren.Xmltv
         /// </summary>
         int IComparer.Compare(object x, object y)
         {
-            int i = string.Compare((x as Channel).Id, (y as Channel).Id, true);
-            return i;
+            return string.Compare((x as Channel).Id, (y as Channel).Id, true);
         }
     }
 
@@ -242,8 +240,7 @@ namespace Elroren.Xmltv
     {
         int IComparer.Compare(object x, object y)
         {
-            int i = string.Compare((x as Channel).Nr, (y as Channel).Nr, true);
-            return i;
+            return string.Compare((x as Channel).Nr, (y as Channel).Nr, true);
         }
     }
 
@@ -256,8 +253,7 @@ namespace Elroren.Xmltv
         /// </summary>
         int IComparer.Compare(object x, object y)
         {
-            int i = string.Compare((x as Channel).Id, y as string, true);
-            return i;
+            return string.Compare((x as Channel).Id, y as string, true);
         }
     }
 
