@@ -550,7 +550,7 @@ namespace Elroren.Xmltv
                     FileStream ExtractFileStream = File.Create(ExtractFile);
 
                     int Size = 2048;
-                    byte[] Bytes = new byte[2048];
+                    byte[] Bytes = new byte[Size];
 
                     LogFile.InfoMessage("Uitpakken " + FileName);
 
