@@ -54,7 +54,7 @@ namespace NLGrabXMLTV
                 }
                 catch (Exception CreateDirError1)
                 {
-                    Console.WriteLine("Het programma kan niet worden uitgevoerd: " + CreateDirError1.Message.ToString());
+                    Console.WriteLine("Het programma kan niet worden uitgevoerd: " + CreateDirError1.Message);
                     Console.Read();
                     return;
                 }
@@ -70,7 +70,7 @@ namespace NLGrabXMLTV
             }
             catch (Exception CreateFileError1)
             {
-                Console.WriteLine("Het programma kan niet worden uitgevoerd: " + CreateFileError1.Message.ToString());
+                Console.WriteLine("Het programma kan niet worden uitgevoerd: " + CreateFileError1.Message);
                 Console.Read();
                 return;
             }

@@ -302,7 +302,7 @@ namespace Elroren.Xmltv
             {
                 if (XmlDocument.NodeType == XmlNodeType.Element)
                 {
-                    switch(XmlDocument.LocalName.ToString())
+                    switch(XmlDocument.LocalName)
                     {
                         case ("channel"):
                             Channel tvchannel = new Channel();
@@ -313,7 +313,7 @@ namespace Elroren.Xmltv
                                 // The switch reads the outer reader, which is positioned on the
                                 // same node as the subtree reader; ReadElementContentAsString
                                 // moves past the element, so the next Read continues after it.
-                                switch (XmlDocument.LocalName.ToString())
+                                switch (XmlDocument.LocalName)
                                 {
                                     case ("id"):
                                         tvchannel.Id = XmlDocument.ReadElementContentAsString();
@@ -351,7 +351,7 @@ namespace Elroren.Xmltv
             }
             catch (Exception CreateFileError1)
             {
-                LogFile.ErrorMessage("Het bestand " + XmltvTarget + " kan niet worden aangemaakt. " + CreateFileError1.Message.ToString(), true);
+                LogFile.ErrorMessage("Het bestand " + XmltvTarget + " kan niet worden aangemaakt. " + CreateFileError1.Message, true);
                 FileError = true;
             }
 
@@ -389,7 +389,7 @@ namespace Elroren.Xmltv
             }
             catch (Exception CreateFileError1)
             {
-                LogFile.ErrorMessage("Het bestand " + XmlConfig + " kan niet worden aangemaakt. " + CreateFileError1.Message.ToString(), true);
+                LogFile.ErrorMessage("Het bestand " + XmlConfig + " kan niet worden aangemaakt. " + CreateFileError1.Message, true);
                 FileError = true;
             }
 
@@ -482,7 +482,7 @@ namespace Elroren.Xmltv
                 catch (Exception DownloadError1)
                 {
                     DownloadError = true;
-                    LogFile.ErrorMessage("Fout bij download van " + FileName + " ->" + DownloadError1.Message.ToString(), true);
+                    LogFile.ErrorMessage("Fout bij download van " + FileName + " ->" + DownloadError1.Message, true);
                     LogFile.ErrorMessage(FileName + " is niet beschikbaar, dus de overige downloads worden geanuleerd", false);
                     return XmlFiles;
                 }
@@ -536,7 +536,7 @@ namespace Elroren.Xmltv
                 catch (Exception DownloadError1)
                 {
                     DownloadError = true;
-                    LogFile.ErrorMessage("Fout bij download van " + FileName + " ->" + DownloadError1.Message.ToString(), true);
+                    LogFile.ErrorMessage("Fout bij download van " + FileName + " ->" + DownloadError1.Message, true);
                 }
 
                 // uit het gedownloade bestand pakken we zodadelijk een .xml bestand
@@ -575,7 +575,7 @@ namespace Elroren.Xmltv
                     }
                     catch (Exception UnzipError1)
                     {
-                        LogFile.ErrorMessage("Fout bij uitpakken van " + FileName + " ->" + UnzipError1.Message.ToString(), true);
+                        LogFile.ErrorMessage("Fout bij uitpakken van " + FileName + " ->" + UnzipError1.Message, true);
                         continue;
                     }
                     finally
@@ -616,7 +616,7 @@ namespace Elroren.Xmltv
             {
                 if (XmlSource.NodeType == XmlNodeType.Element)
                 {
-                    switch (XmlSource.LocalName.ToString())
+                    switch (XmlSource.LocalName)
                     {
                         case "programme":
                             TvProgram tvprogram = new TvProgram();
@@ -662,23 +662,23 @@ namespace Elroren.Xmltv
                                 XmlReader NestedDocument = XmlSource.ReadSubtree();
                                 while (NestedDocument.Read())
                                 {
-                                    switch (XmlSource.LocalName.ToString())
+                                    switch (XmlSource.LocalName)
                                     {
                                         case "title":
-                                            tvprogram.Name = XmlSource.ReadElementContentAsString().ToString();
+                                            tvprogram.Name = XmlSource.ReadElementContentAsString();
                                             break;
                                         case "sub-title":
-                                            tvprogram.SubTitle = XmlSource.ReadElementContentAsString().ToString();
+                                            tvprogram.SubTitle = XmlSource.ReadElementContentAsString();
                                             break;
                                         case "desc":
-                                            tvprogram.Description = XmlSource.ReadElementContentAsString().ToString();
+                                            tvprogram.Description = XmlSource.ReadElementContentAsString();
                                             // Double line breaks are replaced first so a paragraph
                                             // break becomes a single space rather than two.
                                             tvprogram.Description = tvprogram.Description.Replace("\n\n", " ");
                                             tvprogram.Description = tvprogram.Description.Replace("\n", " ");
                                             break;
                                         case "category":
-                                            tvprogram.Genre = XmlSource.ReadElementContentAsString().ToString();
+                                            tvprogram.Genre = XmlSource.ReadElementContentAsString();
                                             break;
                                         case "credits":
                                             // Credits, subtitles, url and episode-num are kept as
@@ -717,7 +717,7 @@ namespace Elroren.Xmltv
             {
                 if (XmlSource.NodeType == XmlNodeType.Element)
                 {
-                    switch (XmlSource.LocalName.ToString())
+                    switch (XmlSource.LocalName)
                     {
                         case "channel":
                             Channel tvchannel = new Channel();
@@ -726,7 +726,7 @@ namespace Elroren.Xmltv
                             XmlReader NestedDocument = XmlSource.ReadSubtree();
                             while (NestedDocument.Read())
                             {
-                                switch (XmlSource.LocalName.ToString())
+                                switch (XmlSource.LocalName)
                                 {
                                     case "display-name":
                                         tvchannel.Name = XmlSource.ReadElementContentAsString();
@@ -883,7 +883,7 @@ namespace Elroren.Xmltv
             {
                 FileInfo TempFile = new FileInfo(XmlFile);
                 File.Delete(XmlFile);
-                LogFile.InfoMessage(TempFile.Name.ToString() + " is verwijderd");
+                LogFile.InfoMessage(TempFile.Name + " is verwijderd");
             }
         }
 
