@@ -295,34 +295,34 @@ namespace Elroren.Xmltv
         /// </summary>
         public static ArrayList LoadChannelsFromConfig(string ConfigFile)
         {
-            XmlTextReader XmlDocument = new XmlTextReader(ConfigFile);
+            XmlTextReader XmlSource = new XmlTextReader(ConfigFile);
             ArrayList Channels = new ArrayList();
 
-            while (XmlDocument.Read())
+            while (XmlSource.Read())
             {
-                if (XmlDocument.NodeType == XmlNodeType.Element)
+                if (XmlSource.NodeType == XmlNodeType.Element)
                 {
-                    switch(XmlDocument.LocalName)
+                    switch(XmlSource.LocalName)
                     {
                         case ("channel"):
                             Channel tvchannel = new Channel();
                             Channels.Add(tvchannel);
-                            XmlReader NestedDocument = XmlDocument.ReadSubtree();
+                            XmlReader NestedDocument = XmlSource.ReadSubtree();
                             while (NestedDocument.Read())
                             {
                                 // The switch reads the outer reader, which is positioned on the
                                 // same node as the subtree reader; ReadElementContentAsString
                                 // moves past the element, so the next Read continues after it.
-                                switch (XmlDocument.LocalName)
+                                switch (XmlSource.LocalName)
                                 {
                                     case ("id"):
-                                        tvchannel.Id = XmlDocument.ReadElementContentAsString();
+                                        tvchannel.Id = XmlSource.ReadElementContentAsString();
                                         break;
                                     case ("name"):
-                                        tvchannel.Name = XmlDocument.ReadElementContentAsString();
+                                        tvchannel.Name = XmlSource.ReadElementContentAsString();
                                         break;
                                     case ("nr"):
-                                        tvchannel.Nr = XmlDocument.ReadElementContentAsString();
+                                        tvchannel.Nr = XmlSource.ReadElementContentAsString();
                                         break;
                                 }
                             }
@@ -330,7 +330,7 @@ namespace Elroren.Xmltv
                     }
                 }
             }
-            XmlDocument.Close();
+            XmlSource.Close();
             return Channels;
         }
 
